@@ -12,7 +12,7 @@ namespace IndigoSortLauncher.Tests
     public class IndigoSortAppTests
     {
         const string Studio = "https://media-studio.example/#indigosort", MutexName = "IndigoSort_SingleInstance_Mutex";
-        static readonly string Log = Path.GetTempFileName();
+        static readonly string Log = Path.Combine(Path.GetTempPath(), "IndigoSort.Tests.log");
 
         static IndigoSortAppTests() { Environment.SetEnvironmentVariable("STUBS_LOG", Log); }
 
