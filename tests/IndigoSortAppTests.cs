@@ -72,7 +72,11 @@ namespace IndigoSortLauncher.Tests
         }
 
         [Fact]
-        public void OpenStudioItemOpensStudio() => Expect(Studio, () => Click("Open IndigoSort Studio"));
+        public void OpenStudioItemOpensStudio()
+        {
+            var icon = Tray(out _); // the studio line of its start must not count for the click
+            Expect(Studio, () => Click("Open IndigoSort Studio", icon));
+        }
 
         [Fact]
         public void PicturesItemCreatesFolderAndOpensItInExplorer()
