@@ -44,9 +44,9 @@ namespace IndigoSortLauncher.Tests
             return (NotifyIcon)Field("trayIcon", app = created);
         }
 
-        static void Click(string text, NotifyIcon icon = null)
+        static void Click(string text, NotifyIcon icon)
         {
-            (icon ?? Tray(out _)).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
+            icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
         }
 
         [Fact]
@@ -74,7 +74,7 @@ namespace IndigoSortLauncher.Tests
         [Fact]
         public void OpenStudioItemOpensStudio()
         {
-            var icon = Tray(out _); // the studio line of its start must not count for the click
+            var icon = Tray(out _);
             Expect(Studio, () => Click("Open IndigoSort Studio", icon));
         }
 
@@ -83,12 +83,17 @@ namespace IndigoSortLauncher.Tests
         {
             var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Pictures", "IndigoSort");
             try { Directory.Delete(dir); } catch (IOException) { } // only when it is there and empty
-            Expect(dir, () => Click("Open Sorted Pictures Folder"));
+            var icon = Tray(out _);
+            Expect(dir, () => Click("Open Sorted Pictures Folder", icon));
             Assert.True(Directory.Exists(dir));
         }
 
         [Fact]
-        public void VisitItemOpensHomePage() => Expect("https://media-studio.example", () => Click("Visit ZendeMex Studio"));
+        public void VisitItemOpensHomePage()
+        {
+            var icon = Tray(out _);
+            Expect("https://media-studio.example", () => Click("Visit ZendeMex Studio", icon));
+        }
 
         [Fact]
         public void ExitRemovesIconAndEndsRun()
