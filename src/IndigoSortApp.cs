@@ -105,8 +105,8 @@ namespace IndigoSortLauncher
             {
                 // This resolves to the profile root, so the target becomes, say,
                 // C:\Users\name\Pictures\IndigoSort.
-                string picturesDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                string targetDir = System.IO.Path.Combine(picturesDir, "Pictures", "IndigoSort");
+                string userProfileDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                string targetDir = System.IO.Path.Combine(userProfileDir, "Pictures", "IndigoSort");
                 
                 if (!System.IO.Directory.Exists(targetDir))
                 {
